@@ -226,9 +226,7 @@ namespace Dravarex.Pwx.Installers {
             Console.WriteLine(@"   /p     specifies the physical path of the virtual folder (e.g.: c:\temp)");
             Console.WriteLine(@"   /g     specifies name of the application which is calling this utility(e.g.: c:\temp)");
             Console.WriteLine("   /?     displays this help message");
-            // The site number switch is /t; this help line shows /w, which also appears below for
-            // write access.
-            Console.WriteLine("   /w     specifies the web site where to create the virtual folder. If");
+            Console.WriteLine("   /t     specifies the web site where to create the virtual folder. If");
             Console.WriteLine("          not passed the virtual folder will be created in the default");
             Console.WriteLine("          web site");
             Console.WriteLine("   /n     the virtual folder name. If this parameter is not passed");
