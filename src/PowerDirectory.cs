@@ -164,7 +164,7 @@ namespace Dravarex.Pwx.Installers {
                 // parent's entry, mirroring the disk tree.
                 foreach (string d in Directory.GetDirectories(localPath)) {
                     // get the distinct name of the folder, without its entire path
-                    string folderName = d.Substring(d.LastIndexOf(@"\") + 1);
+                    string folderName = Path.GetFileName(d);
                     // skip the BIN directory
                     if (folderName.ToLower() != "bin") {
                         childVDir = CreateWebDir(vDir, d, folderName);
