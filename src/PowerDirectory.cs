@@ -42,6 +42,7 @@ namespace Dravarex.Pwx.Installers {
             DirectoryEntry vDir = null;
             DirectoryEntry newVDir = null;
 
+            errorCode = 0;
 
             // open the parent node
             vDir = new DirectoryEntry("IIS://localhost/W3SVC/" + webSiteNum + "/Root");
@@ -153,6 +154,7 @@ namespace Dravarex.Pwx.Installers {
                     break;
                 }
             }
+            vDir.Close();
         }
 
         // create the sub web applications
@@ -170,9 +172,8 @@ namespace Dravarex.Pwx.Installers {
                         childVDir = CreateWebDir(vDir, d, folderName);
                         if (childVDir == null) {
                             // -10 marks a failed child; the loop stops, but siblings already
-                            // created and deeper levels stay in place. Exceptions from
-                            // GetDirectories, such as a missing path, are swallowed without a
-                            // code.
+                            // created and deeper levels stay in place. A folder that can't be
+                            // listed, such as a missing path, gives -10 too.
                             errorCode = -10;
                             break;
                         }
@@ -181,6 +182,7 @@ namespace Dravarex.Pwx.Installers {
                     }
                 }
             } catch (Exception) {
+                errorCode = -10;
             }
         }
 
@@ -200,9 +202,10 @@ namespace Dravarex.Pwx.Installers {
                     if (obj.SchemaClassName == "IIsWebServer") {
                         string siteNum = obj.Name;
                         string siteName = obj.Properties["ServerComment"].Value.ToString();
-                        string siteBinding = obj.Properties["ServerBindings"].Value.ToString();
+                        string siteBinding = obj.Properties["ServerBindings"][0].ToString();
                         // ServerBindings has the form "ip:port:host", e.g. ":80:" gives an empty
-                        // IP (all addresses) and port "80"; only the first binding string is used.
+                        // IP (all addresses) and port "80"; a site with several bindings has one
+                        // string each, and only the first is used.
                         string[] siteParsedBinding = siteBinding.Split(':');
                         vSite.Add(new WebSiteInfo(
                             siteNum, siteName, siteParsedBinding[0], siteParsedBinding[1]));

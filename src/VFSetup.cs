@@ -52,14 +52,13 @@ namespace Dravarex.Pwx.Installers {
                    DisplayHelp(); return 0;
                 }
             }
-            // Passing the array prints its type name, not the arguments.
-            Console.WriteLine(args);
+            Console.WriteLine(String.Join(" ", args));
 
             foreach(string arg in args) {
                 // Switches are matched on their first two characters only, so "/nfoo" counts as
-                // "/n"; an argument shorter than two characters throws here. Unknown switches are
-                // ignored, and the last value wins for repeated ones.
-                switch(arg.Substring(0,2).ToLower()) {
+                // "/n". Unknown switches, shorter ones among them, are ignored, and the last value
+                // wins for repeated ones.
+                switch((arg.Length < 2 ? arg : arg.Substring(0,2)).ToLower()) {
                     case "-i": // install
                         install = true;
                         install_seen = true;

@@ -1,8 +1,9 @@
 // Stand-in for IIS's ADSI provider behind System.DirectoryServices (IIS://localhost/...), which
 // neither this machine nor Mono's LDAP-only System.DirectoryServices has. The metabase is kept as
 // one XML file named by the environment variable IIS_METABASE: each element is a node, its tag the
-// schema class, its attribute Name the key and its other attributes the properties. The document
-// element is the machine (/LM), reached as IIS://localhost; names match without regard to case.
+// schema class, its attribute Name the key and its other attributes the properties, several values
+// of one property split by line feeds (&#10;). The document element is the machine (/LM), reached
+// as IIS://localhost; names match without regard to case.
 // Only the members that VFSetup calls are here.
 using System;
 using System.Collections;
@@ -149,9 +150,9 @@ namespace System.DirectoryServices {
         // a property that is not set is an empty collection
         public object this[int index] {
             get {
-                if (index != 0 || !node.HasAttribute(name))
+                if (!node.HasAttribute(name) || index < 0 || index >= Values.Length)
                     throw new ArgumentOutOfRangeException("index");
-                return node.GetAttribute(name);
+                return Values[index];
             }
             set {
                 if (index != 0)
@@ -160,8 +161,13 @@ namespace System.DirectoryServices {
             }
         }
 
+        // one value as itself, several as an array
         public object Value {
-            get { return node.HasAttribute(name) ? node.GetAttribute(name) : null; }
+            get { return !node.HasAttribute(name) ? null : Values.Length == 1 ? Values[0] : (object)Values; }
+        }
+
+        private string[] Values {
+            get { return node.GetAttribute(name).Split('\n'); }
         }
     }
 }

@@ -63,9 +63,10 @@ namespace Dravarex.Pwx.Installers.Tests {
                 + "\"\ntype=\"" + type + "\">" + value + "</value>\n</values>\n");
         }
 
+        // site 2 has two bindings; the first one counts
         private void AddSite2() {
             File.WriteAllText(metabase, File.ReadAllText(metabase).Replace("<IIsApplicationPools",
-                "<IIsWebServer Name=\"2\" ServerComment=\"Shop\" ServerBindings=\"127.0.0.1:8080:\">"
+                "<IIsWebServer Name=\"2\" ServerComment=\"Shop\" ServerBindings=\"127.0.0.1:8080:&#10;:8081:\">"
                 + "<IIsWebVirtualDir Name=\"Root\" Path=\"/srv\" /></IIsWebServer><IIsApplicationPools"));
         }
 
