@@ -1,7 +1,6 @@
 using System;
 using System.DirectoryServices;
 using System.Security;
-using System.ComponentModel; //for class Component and its methods
 using System.IO; // for Directory.GetDirectories method
 using System.Collections; // for ArrayList container
 using Microsoft.Win32.Security;
@@ -216,7 +215,7 @@ namespace Dravarex.Pwx.Installers {
             }
             
             if (vDir != null)
-                ((Component)vDir).Dispose();
+                vDir.Dispose();
             
             return (WebSiteInfo[])vSite.ToArray(typeof(WebSiteInfo));
         }
@@ -264,10 +263,10 @@ namespace Dravarex.Pwx.Installers {
             }
             
             if (siteDE != null)
-                ((Component)siteDE).Dispose();
+                siteDE.Dispose();
             
             if (siteAppPoolDE != null)
-                ((Component)siteAppPoolDE).Dispose();
+                siteAppPoolDE.Dispose();
             
             return accountName;
         }
