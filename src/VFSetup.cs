@@ -40,7 +40,7 @@ namespace Dravarex.Pwx.Installers {
             bool  deleteExisting = false; // deletes existing vdir
             string localPath = "";
             string vDirName = "";
-            string vDirNum = "1";
+            string webSiteNum = "1";
             string webGroupName = "generic";
 
             ArrayList folderAclList = new ArrayList(5);
@@ -77,7 +77,7 @@ namespace Dravarex.Pwx.Installers {
                         webGroupName = arg.Substring(arg.IndexOf(":") + 1);
                         break;
                     case "/t": // /t:<web site where to create the virtual folder>
-                        vDirNum = arg.Substring(arg.IndexOf(":") + 1); // get web site number
+                        webSiteNum = arg.Substring(arg.IndexOf(":") + 1); // get web site number
                         break;
                     case "/n": // /n:<virtual folder to be created> -- name of the virtual folder
                         vDirName = arg.Substring(arg.IndexOf(":") + 1); // get vdir. name
@@ -127,15 +127,15 @@ namespace Dravarex.Pwx.Installers {
                 // The value under the /g group name overrides the command line: "error" refuses
                 // the group with exit code -6, otherwise the text before the first colon replaces
                 // the /t site number.
-                string vDirNumSetting = rk.GetValue(webGroupName, "").ToString();
-                if (vDirNumSetting == "error") // does not write vdir. to this application group
+                string webSiteNumSetting = rk.GetValue(webGroupName, "").ToString();
+                if (webSiteNumSetting == "error") // does not write vdir. to this application group
                     return -6;
-                else if (vDirNumSetting != "") {
-                    string[] vDirNumSettings = vDirNumSetting.Split(new char[]{':'});
-                    vDirNum = vDirNumSettings[0]; // rewrites the vdir. if not empty
-                                                  // so that group policies can be effective.
-                                                  // they override the custom vdir. specified
-                                                  // from command line as /t
+                else if (webSiteNumSetting != "") {
+                    string[] webSiteNumSettings = webSiteNumSetting.Split(new char[]{':'});
+                    webSiteNum = webSiteNumSettings[0]; // rewrites the web site number if not empty
+                                                        // so that group policies can be effective.
+                                                        // they override the custom web site specified
+                                                        // from command line as /t
                 }
                 rk.Close();
             }
@@ -150,7 +150,7 @@ namespace Dravarex.Pwx.Installers {
                     // authentication is always on.
                     vDir = pd.CreateVDir(vDirName, localPath, allowRead, allowReadWrite, 
                         allowExecutables, allowScripts, true, enableAnonymousAccess, 
-                        enableDirBrowsing, deleteExisting, vDirNum);
+                        enableDirBrowsing, deleteExisting, webSiteNum);
 
                     if (vDir != null)
                         pd.CreateSubWebs(localPath, vDir);
@@ -162,7 +162,7 @@ namespace Dravarex.Pwx.Installers {
                         // account. Other versions grant nothing, silently.
                         switch (pd.GetIISVersion()) {
                             case 6:
-                                accountName = pd.GetSiteAppPoolIdentity(vDirNum, out isSid);
+                                accountName = pd.GetSiteAppPoolIdentity(webSiteNum, out isSid);
                                 break;
                             case 5:
                                 accountName = System.Environment.MachineName + @"\ASPNET";
@@ -194,7 +194,7 @@ namespace Dravarex.Pwx.Installers {
             if (!install) {
 
                 if (install_seen) {
-                    pd.DeleteVDir(vDirName, vDirNum);
+                    pd.DeleteVDir(vDirName, webSiteNum);
                     // remove the registry key, too
                     rk = Registry.LocalMachine.OpenSubKey(@"Software\GALVINEX\VFSetup", true);
                     if (rk != null) {
